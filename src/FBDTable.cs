@@ -224,14 +224,7 @@ namespace ObveZa
 
         private string FormatDisplayValue(int rawValue, int dot)
         {
-            // Divides the raw integer by 10^dot and shows exactly dot decimals: raw 1234 with dot
-            // 2 gives "12.34", and raw -5 with dot 1 gives "-0.5". A dot of zero or less shows the
-            // integer as is.
-            if (dot <= 0) return rawValue.ToString();
-            long div = 1;
-            for (int i = 0; i < dot; i++) div *= 10;
-            decimal val = (decimal)rawValue / div;
-            return val.ToString("F" + dot);
+            return Cinf.FormatDisplayValue(rawValue, dot);
         }
 
         private void ParameterTextBox_KeyPress(object sender, KeyPressEventArgs e)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Windows.Forms;
-using 温控软件.app;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Linq; 
@@ -553,7 +552,7 @@ namespace ObveZa.app
         public static List<MeterUname> GetMeterNameList()
         {
             var list = new List<MeterUname>();
-            using (SQLiteConnection meterconn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection meterconn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 meterconn.Open();
                 SQLiteCommand cmd;
@@ -571,7 +570,7 @@ namespace ObveZa.app
         // 获取单个通道的变量名（meterdata.db -> uname）
         public static string GetMeterName(int espid, int chid)
         {
-            using (SQLiteConnection meterconn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection meterconn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 meterconn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("select meterName from uname where espid=@espid and chid=@chid", meterconn);
@@ -588,7 +587,7 @@ namespace ObveZa.app
         /// </summary>
         public static void EditMeterName(int espid, int chid, string meterName)
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 string sql = @"
@@ -611,7 +610,7 @@ namespace ObveZa.app
         /// </summary>
         public static bool AddMeterToList(int espid, int chid)
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("insert or ignore into meterList (espid, chid) values (@espid, @chid)", conn);
@@ -626,7 +625,7 @@ namespace ObveZa.app
         /// </summary>
         public static bool UpdateMeterInList(int oldEspid, int oldChid, int newEspid, int newChid)
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("update meterList set espid=@newEspid, chid=@newChid where espid=@oldEspid and chid=@oldChid", conn);
@@ -643,7 +642,7 @@ namespace ObveZa.app
         /// </summary>
         public static bool DeleteMeterFromList(int espid, int chid)
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("delete from meterList where espid=@espid and chid=@chid", conn);
@@ -658,7 +657,7 @@ namespace ObveZa.app
         /// </summary>
         public static void ClearMeterList()
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("delete from meterList", conn);
@@ -672,7 +671,7 @@ namespace ObveZa.app
         public static List<MeterListItem> GetMeterList()
         {
             var list = new List<MeterListItem>();
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("select espid, chid from meterList order by espid, chid", conn);
@@ -692,7 +691,7 @@ namespace ObveZa.app
         /// </summary>
         public static bool MeterListExists(int espid, int chid)
         {
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
                 SQLiteCommand cmd = new SQLiteCommand("select 1 from meterList where espid=@espid and chid=@chid limit 1", conn);
@@ -792,7 +791,7 @@ namespace ObveZa.app
             byte[] res = md5.ComputeHash(pwd_bytes);
             string res_str = BitConverter.ToString(res).Replace("-", "");
 
-            using (SQLiteConnection loginconn = new SQLiteConnection($"Data Source=data\\meterdata.db;Version=3;"))
+            using (SQLiteConnection loginconn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 loginconn.Open();
                 SQLiteCommand loginCmd = new SQLiteCommand("select rowid from userdb where Uname=@Uname and Upass=@Upass", loginconn);
@@ -823,10 +822,10 @@ namespace ObveZa.app
             res = md5.ComputeHash(pwd_bytes);
             string res_str2 = BitConverter.ToString(res).Replace("-", "");
 
-            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=KCCommun.db;Version=3;"))
+            using (SQLiteConnection conn = new SQLiteConnection($"Data Source=data/meterdata.db;Version=3;"))
             {
                 conn.Open();
-                SQLiteCommand cmd = new SQLiteCommand("select id from userdb where Uname=@Uname and Upass=@Upass", conn);
+                SQLiteCommand cmd = new SQLiteCommand("select rowid from userdb where Uname=@Uname and Upass=@Upass", conn);
                 cmd.Parameters.AddWithValue("@Uname", username);
                 cmd.Parameters.AddWithValue("@Upass", res_str);
                 if (cmd.ExecuteScalar() == null)
