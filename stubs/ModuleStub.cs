@@ -128,7 +128,6 @@ class ModuleStub
                 int pv = a + (int)(80 * Math.Sin(t + ch));
                 int mout = Math.Max(0, Math.Min(100, 50 + (a - pv) * 5 / 8));
                 int alm = (pv > a + b ? 1 : 0) | (pv < a - b ? 2 : 0) | (mout >= 90 ? 4 : 0) | (mout <= 10 ? 8 : 0);
-                if (kind == 6) alm |= (mout >= 25 ? 0x10 : 0) | (mout >= 50 ? 0x20 : 0) | (mout >= 75 ? 0x40 : 0) | (mout >= 100 ? 0x80 : 0);
                 AddWord(data, pv);
                 data.Add((byte)mout);
                 data.Add(1);
