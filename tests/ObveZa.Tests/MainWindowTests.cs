@@ -57,11 +57,6 @@ namespace ObveZa.Tests
             return module;
         }
 
-        static string Text(Control c, string name)
-        {
-            return TestUtil.Field<Control>(c, name).Text;
-        }
-
         [Fact]
         public void TilesFollowTheModules()
         {
@@ -72,15 +67,15 @@ namespace ObveZa.Tests
             Assert.Equal(4, tiles.Values.OfType<MeterControl2>().Count());
             Assert.Equal(2, tiles.Values.OfType<MeterControl4>().Count());
             var tile = tiles["167772161_0"];
-            Assert.Equal("123.4", Text(tile, "tx_pv"));
-            Assert.Equal("0A000001_1", Text(tile, "text_meterName"));
-            Assert.Equal("四路温度巡检仪", Text(tile, "Label_mtype"));
-            Assert.Equal("25.0", Text(tiles["167772161_3"], "tx_pv"));
-            Assert.Equal("100.0", Text(tiles["184549378_1"], "tx_pv"));
+            Assert.Equal("123.4", TestUtil.Text(tile, "tx_pv"));
+            Assert.Equal("0A000001_1", TestUtil.Text(tile, "text_meterName"));
+            Assert.Equal("四路温度巡检仪", TestUtil.Text(tile, "Label_mtype"));
+            Assert.Equal("25.0", TestUtil.Text(tiles["167772161_3"], "tx_pv"));
+            Assert.Equal("100.0", TestUtil.Text(tiles["184549378_1"], "tx_pv"));
 
             pv = -55;
-            Assert.True(TestUtil.Pump(() => Text(tile, "tx_pv") == "-5.5"));
-            Assert.Equal("-5.5", Text(tiles["184549378_0"], "tx_pv"));
+            Assert.True(TestUtil.Pump(() => TestUtil.Text(tile, "tx_pv") == "-5.5"));
+            Assert.Equal("-5.5", TestUtil.Text(tiles["184549378_0"], "tx_pv"));
         }
 
         [Fact]

@@ -28,20 +28,15 @@ namespace ObveZa.Tests
             return Enumerable.Range(1, count).Select(i => TestUtil.Field<Label>(tile, "alm" + i).Image).ToArray();
         }
 
-        static string Text(Control c, string name)
-        {
-            return TestUtil.Field<Control>(c, name).Text;
-        }
-
         [Fact]
         public void MeterControl2ShowsPvAndTwoLamps()
         {
             var tile = Tile(new MeterControl2(1, 0, 1, "四路温度巡检仪"));
             Assert.Equal(new[] { Off, Off }, Lamps(tile, 2));
             tile.UpdateData(new Tcp_meter(1, 1, 0) { Pv = 1234, meterPD = 2, alm = 0x06 });
-            Assert.Equal("12.34", Text(tile, "tx_pv"));
+            Assert.Equal("12.34", TestUtil.Text(tile, "tx_pv"));
             Assert.Equal(new[] { Off, On }, Lamps(tile, 2));
-            Assert.Equal("CH1 PV", Text(tile, "label4"));
+            Assert.Equal("CH1 PV", TestUtil.Text(tile, "label4"));
         }
 
         [Fact]
@@ -49,8 +44,8 @@ namespace ObveZa.Tests
         {
             var tile = Tile(new MeterControl3(1, 0, 2, "温湿度变送器"));
             tile.UpdateData(new Tcp_meter(1, 2, 0) { Pv = 253, sv = 601, meterPD = 1 });
-            Assert.Equal("25.3", Text(tile, "tx_pv"));
-            Assert.Equal("60.1", Text(tile, "tx_sv"));
+            Assert.Equal("25.3", TestUtil.Text(tile, "tx_pv"));
+            Assert.Equal("60.1", TestUtil.Text(tile, "tx_sv"));
         }
 
         [Fact]
@@ -58,7 +53,7 @@ namespace ObveZa.Tests
         {
             var tile = Tile(new MeterControl4(1, 0, 3, "两路温控仪"));
             tile.UpdateData(new Tcp_meter(1, 3, 0) { Pv = -20, meterPD = 1, alm = 0x15, mout = 42 });
-            Assert.Equal("-2.0", Text(tile, "tx_pv"));
+            Assert.Equal("-2.0", TestUtil.Text(tile, "tx_pv"));
             Assert.Equal(new[] { On, Off, On, Off }, Lamps(tile, 4));
             var bar = TestUtil.Field<LightweightProgress>(tile, "mertout");
             Assert.Equal(42, bar.Value);
@@ -71,7 +66,7 @@ namespace ObveZa.Tests
         {
             var tile = Tile(new MeterControl6(1, 0, 4, "八报警温控仪"));
             tile.UpdateData(new Tcp_meter(1, 4, 0) { Pv = 999, meterPD = 0, alm = 0x81 });
-            Assert.Equal("999", Text(tile, "tx_pv"));
+            Assert.Equal("999", TestUtil.Text(tile, "tx_pv"));
             // 八个灯由报警位 0、1 交替驱动
             Assert.Equal(new[] { On, Off, On, Off, On, Off, On, Off }, Lamps(tile, 8));
         }

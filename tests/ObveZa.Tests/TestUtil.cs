@@ -55,6 +55,11 @@ namespace ObveZa.Tests
             return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
         }
 
+        public static string Text(Control c, string name)
+        {
+            return Field<Control>(c, name).Text;
+        }
+
         public static void Call(object o, string name, params object[] args)
         {
             o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
