@@ -30,6 +30,9 @@ namespace ObveZa
         // True after a selection was made while we're waiting for device feedback
         // before re-enabling treeView1.
         private bool _awaitingFirstMessage = false;
+        // When the selection started waiting. A device that has not answered within
+        // Cinf.readTimeOut no longer keeps the tree disabled.
+        private DateTime _awaitingSince;
 
         public FBDTable(int esp8266ID, int meterid, int channel, int  dot, CTcpServer server)
         {
@@ -68,7 +71,7 @@ namespace ObveZa
             uiTimer.Tick += UiTimer_Tick;
             uiTimer.Start();
 
-            this.label_type.Text = string.Format("仪表：{0} CH {1} 参数修改", server.LmeterType.Find(r => r.M_id == meterid).M_metertype,channel+1);
+            this.label_type.Text = string.Format("仪表：{0} CH {1} 参数修改", server?.LmeterType.Find(r => r.M_id == meterid)?.M_metertype,channel+1);
         }
 
 
@@ -92,10 +95,12 @@ namespace ObveZa
         //on Receive Message
         private void tcpServer_OnMessage(object sender, MessageEventArgs e)
         {
-            if (list_Parameter == null || this.parameter_Panel == null) return;
-            for (int i = 0; i < list_Parameter.Count; i++)
+            // A new selection may replace list_Parameter on the UI thread meanwhile.
+            var parameters = list_Parameter;
+            if (parameters == null || this.parameter_Panel == null) return;
+            for (int i = 0; i < parameters.Count; i++)
             {
-                var param = list_Parameter[i];
+                var param = parameters[i];
                 var hb = new byte[2];
 
                 // Each parameter occupies two bytes at offset param_ID*2+5. hb[0] takes the byte
@@ -132,8 +137,8 @@ namespace ObveZa
                         }
                     }
                 }
-                // Only this path clears both flags and re-enables the tree after a selection. Any
-                // message that arrives counts as the answer.
+                // This path and the timeout in UiTimer_Tick clear both flags and re-enable the tree
+                // after a selection. Any message that arrives counts as the answer.
                 if (_awaitingFirstMessage)
                 {
                     _awaitingFirstMessage = false;
@@ -163,6 +168,13 @@ namespace ObveZa
             catch { }
 
             this.parameter_Panel.SuspendLayout();
+            // The old labels and textboxes, and the fonts made for them, are released.
+            foreach (var old in this.parameter_Panel.Controls.Cast<Control>().ToList())
+            {
+                var font = old.Font;
+                old.Dispose();
+                font.Dispose();
+            }
             this.parameter_Panel.Controls.Clear();
 
             int startY = 6;
@@ -347,6 +359,12 @@ namespace ObveZa
 
         private void UiTimer_Tick(object sender, EventArgs e)
         {
+            if (_awaitingFirstMessage && (DateTime.Now - _awaitingSince).TotalMilliseconds > app.Cinf.readTimeOut)
+            {
+                _awaitingFirstMessage = false;
+                _suspendAfterSelect = false;
+                try { if (treeView1 != null) treeView1.Enabled = true; } catch { }
+            }
             try
             {
                 // If queue is empty, run a lightweight offline-check so ESPs that
@@ -683,6 +701,7 @@ namespace ObveZa
                     _suspendAfterSelect = true;
                     // disable tree and wait for device response
                     _awaitingFirstMessage = true;
+                    _awaitingSince = DateTime.Now;
                     try { if (treeView1 != null) treeView1.Enabled = false; } catch { }
 
                     // Later writes from ParameterTextBox_Leave go to this ESP.
@@ -699,7 +718,7 @@ namespace ObveZa
 
                     //read parameter of meter from eeprom
                     if (_server != null) _server.bufferHolder(_esp8266ID, -1, 0);
-                    // keep _suspendAfterSelect true until the next message arrives
+                    // keep _suspendAfterSelect true until the next message arrives or readTimeOut passes
                 }
             }
             else

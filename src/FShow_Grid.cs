@@ -243,14 +243,18 @@ namespace ObveZa
                 return x.Channel.CompareTo(y.Channel);
             });
 
-            // 每组列数取仪表数量与 Cinf.ColumnsCount 中的较小值
-            var desiredColsFromMeters = meters.Count <= Cinf.ColumnsCount ? meters.Count : Cinf.ColumnsCount;
+            // 仪表总数：已有固定位置的仪表加上本批中新出现的仪表（本批可能只含部分仪表）
+            int totalMeters;
+            lock (meterPositionsLock) totalMeters = meterPositions.Count + meters.Count(m => !meterPositions.ContainsKey(string.Format("{0}_{1}", m.ID_Esp8266, m.Channel)));
+
+            // 每组列数取仪表总数与 Cinf.ColumnsCount 中的较小值
+            var desiredColsFromMeters = totalMeters <= Cinf.ColumnsCount ? totalMeters : Cinf.ColumnsCount;
 
             // 计算期望列数：保证目标 `desiredColsFromMeters` 不小于已经显示的列数（防止已扩的列被缩回）
             var desiredColsPerGroup = currentColsPerGroup > 0 ? Math.Max(desiredColsFromMeters, currentColsPerGroup) : desiredColsFromMeters;
 
             // 计算期望的行对数（每组两行）
-            var desiredGroups = (meters.Count + desiredColsPerGroup - 1) / desiredColsPerGroup;
+            var desiredGroups = (totalMeters + desiredColsPerGroup - 1) / desiredColsPerGroup;
 
             if (desiredColsPerGroup == 0) return;
 

@@ -187,8 +187,8 @@ namespace ObveZa
             text_meterName.BackColor = _nameNormalBack;
             text_meterName.Text = _uName;
             Label_mtype.Text = meterType;
-            // UpdateData here never changes _dot, so the settings button passes 1 unless the
-            // property is set from outside.
+            // UpdateData keeps _dot at the meter's decimal count, so the settings button passes 1
+            // only before the first reading.
             _dot = 1;
         }
 
@@ -206,6 +206,8 @@ namespace ObveZa
                 BeginInvoke(new Action(() => UpdateData(meter)));
                 return;
             }
+
+            _dot = meter.meterPD;
 
             var pvDisplay = app.Cinf.FormatDisplayValue(meter.Pv, meter.meterPD);
             if (tx_pv.Text != pvDisplay)

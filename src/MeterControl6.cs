@@ -268,20 +268,19 @@ namespace ObveZa
                 tx_pv.Text = pvDisplay;
             }
 
-            // Bit 0 of alm drives the ALM1 state and bit 1 drives the ALM2 state. For example, alm
-            // = 2 lights only ALM2.
+            // Bit n of alm drives the ALM(n+1) state. For example, alm = 2 lights only ALM2.
             var alm1 = (meter.alm & (1 << 0)) == 1 << 0;
             var alm2 = (meter.alm & (1 << 1)) == 1 << 1;
             h_alm = meter.halm;
 
             this.alm1.Image = alm1 ? _almOnImage : _almOffImage;
             this.alm2.Image = alm2 ? _almOnImage : _almOffImage;
-            this.alm3.Image = alm1 ? _almOnImage : _almOffImage;
-            this.alm4.Image = alm2 ? _almOnImage : _almOffImage;
-            this.alm5.Image = alm1 ? _almOnImage : _almOffImage;
-            this.alm6.Image = alm2 ? _almOnImage : _almOffImage;
-            this.alm7.Image = alm1 ? _almOnImage : _almOffImage;
-            this.alm8.Image = alm2 ? _almOnImage : _almOffImage;
+            this.alm3.Image = (meter.alm & (1 << 2)) != 0 ? _almOnImage : _almOffImage;
+            this.alm4.Image = (meter.alm & (1 << 3)) != 0 ? _almOnImage : _almOffImage;
+            this.alm5.Image = (meter.alm & (1 << 4)) != 0 ? _almOnImage : _almOffImage;
+            this.alm6.Image = (meter.alm & (1 << 5)) != 0 ? _almOnImage : _almOffImage;
+            this.alm7.Image = (meter.alm & (1 << 6)) != 0 ? _almOnImage : _almOffImage;
+            this.alm8.Image = (meter.alm & (1 << 7)) != 0 ? _almOnImage : _almOffImage;
         }
 
         /// <summary>

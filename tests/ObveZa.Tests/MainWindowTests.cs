@@ -126,6 +126,18 @@ namespace ObveZa.Tests
             box("积分时间").Text = "1-2";
             TestUtil.Call(editor, "ParameterTextBox_Leave", box("积分时间"), EventArgs.Empty);
             Assert.Equal("120", box("积分时间").Text);
+
+            // 模块不应答参数读取：选择另一通道后树先禁用，超过离线超时后恢复
+            Cinf.readTimeOut = 1500;
+            var answer = module.Respond;
+            module.Respond = req => req[3] == 0xFD ? null : answer(req);
+            var tree = TestUtil.Field<TreeView>(editor, "treeView1");
+            tree.SelectedNode = tree.Nodes[0].Nodes[1];
+            Assert.False(tree.Enabled);
+            Assert.True(TestUtil.Pump(() => tree.Enabled));
+
+            // 没有服务器时也能打开
+            new FBDTable(0, 3, 0, 1, null).Dispose();
         }
 
         [Fact]
@@ -150,6 +162,12 @@ namespace ObveZa.Tests
             module.Dispose();
             Assert.True(TestUtil.Pump(() => tree.Nodes[0].Text.Contains("(离线)"), 8000));
             Assert.Equal(Color.Red, tree.Nodes[0].ForeColor);
+
+            // 之后上线的模块占新的格子，不覆盖已有的仪表
+            TwoLoop(0x0F000006);
+            Assert.True(TestUtil.Pump(() => cells().Cast<string>().Contains("0F000006_2")));
+            Assert.Contains("0F000006_1", cells().Cast<string>());
+            Assert.Equal(new[] { "0E000005_1", "0E000005_2", "0E000005_3", "0E000005_4" }, Enumerable.Range(0, 4).Select(c => cells()[0, c]));
 
             // 回到仪表显示时关闭表格窗体
             TestUtil.Field<Button>(form, "button_meter").PerformClick();

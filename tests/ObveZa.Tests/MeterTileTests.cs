@@ -43,9 +43,14 @@ namespace ObveZa.Tests
         public void MeterControl3ShowsPvAndSv()
         {
             var tile = Tile(new MeterControl3(1, 0, 2, "温湿度变送器"));
-            tile.UpdateData(new Tcp_meter(1, 2, 0) { Pv = 253, sv = 601, meterPD = 1 });
-            Assert.Equal("25.3", TestUtil.Text(tile, "tx_pv"));
-            Assert.Equal("60.1", TestUtil.Text(tile, "tx_sv"));
+            tile.UpdateData(new Tcp_meter(1, 2, 0) { Pv = 253, sv = 601, meterPD = 2 });
+            Assert.Equal("2.53", TestUtil.Text(tile, "tx_pv"));
+            Assert.Equal("6.01", TestUtil.Text(tile, "tx_sv"));
+            // 设定参数按仪表的小数位打开
+            int dot = -1;
+            tile.Selected += (esp, ch, meterId, d, x) => dot = d;
+            TestUtil.Call(tile, "button3_Click", tile, EventArgs.Empty);
+            Assert.Equal(2, dot);
         }
 
         [Fact]
@@ -67,8 +72,8 @@ namespace ObveZa.Tests
             var tile = Tile(new MeterControl6(1, 0, 4, "八报警温控仪"));
             tile.UpdateData(new Tcp_meter(1, 4, 0) { Pv = 999, meterPD = 0, alm = 0x81 });
             Assert.Equal("999", TestUtil.Text(tile, "tx_pv"));
-            // 八个灯由报警位 0、1 交替驱动
-            Assert.Equal(new[] { On, Off, On, Off, On, Off, On, Off }, Lamps(tile, 8));
+            // 报警位 n 驱动第 n+1 个灯
+            Assert.Equal(new[] { On, Off, Off, Off, Off, Off, Off, On }, Lamps(tile, 8));
         }
 
         [Theory]
