@@ -359,6 +359,8 @@ namespace ObveZa.app
             bool success = false;
             string statusMessage = "";
             var foundAddresses = new HashSet<int>();
+            string lastPort = null;
+            int lastBaud = 0;
 
             try
             {
@@ -387,6 +389,7 @@ namespace ObveZa.app
 
                 if (refreshCts.IsCancellationRequested) throw new OperationCanceledException();
 
+                lock (_serialLock) { if (_seriaPort != null) { lastPort = _seriaPort.PortName; lastBaud = _seriaPort.BaudRate; } }
                 foundCount = scanPorts(refreshCts.Token, foundAddresses);
 
                 if (refreshCts.IsCancellationRequested) throw new OperationCanceledException();
@@ -461,6 +464,13 @@ namespace ObveZa.app
             finally
             {
                 bool restartBroadcast = false;
+
+                // The scan leaves the port at its last candidate. A refresh that found nothing or
+                // was cancelled puts back the port and baud it started with before polling restarts.
+                if (!success && lastPort != null)
+                {
+                    try { lock (_serialLock) { if (_seriaPort != null && !_seriaPort.IsOpen) { _seriaPort.PortName = lastPort; _seriaPort.BaudRate = lastBaud; } } } catch { }
+                }
 
                 lock (_onlineRefreshLock)
                 {
@@ -1047,14 +1057,23 @@ namespace ObveZa.app
                 {
                     // There is only one pending edit. It is taken and cleared under the lock
                     // before the loop. If its address is not in _profileByAddress during this
-                    // pass, the edit is dropped and not retried.
+                    // pass, the edit is dropped and not retried; a write that fails is retried.
                     if (editAddress == addr)
                     {
                         // A negative param means a parameter read rather than a write. The normal
                         // poll of the same address always follows.
                         if (editParam >= 0)
                         {
-                            Write(addr, editParam, editValue);
+                            // A failed write is reported and queued again unless a newer edit
+                            // has been queued meanwhile.
+                            if (!Write(addr, editParam, editValue))
+                            {
+                                SafePost($"ERROR:1003-Write of parameter {editParam} to address {addr} failed");
+                                lock (_bufferLock)
+                                {
+                                    if (_Edit_address == -1) { _Edit_address = addr; _Edit_Param = editParam; _Edit_ParamValue = editValue; }
+                                }
+                            }
                         }
                         else
                         {
@@ -2079,7 +2098,11 @@ namespace ObveZa.app
             if (ms <= 0) return;
             try
             {
-                if (_koken.CanBeCanceled && _koken.WaitHandle.WaitOne(ms))
+                if (!_koken.CanBeCanceled)
+                {
+                    Thread.Sleep(ms);
+                }
+                else if (_koken.WaitHandle.WaitOne(ms))
                 {
                     SafePost(cancelText);
                 }

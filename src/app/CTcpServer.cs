@@ -507,7 +507,8 @@ namespace ObveZa.app
                         int attempts = 0;
                         // Up to three attempts run with 200 ms between them. After the third
                         // failure the error is reported once and the group's items are not put
-                        // back in the queue. Cancellation also ends the attempts.
+                        // back in the queue. Cancellation also ends the attempts, and then the
+                        // unwritten items go back to the queue for the final flush.
                         while (!success && attempts < 3 && !token.IsCancellationRequested)
                         {
                             attempts++;
@@ -526,6 +527,7 @@ namespace ObveZa.app
                                 try { token.WaitHandle.WaitOne(200); } catch { Thread.Sleep(200); }
                             }
                         }
+                        if (!success && token.IsCancellationRequested) list.ForEach(_logQueue.Enqueue);
                     }
                 }
                 catch (OperationCanceledException) { break; }

@@ -118,6 +118,8 @@ namespace ObveZa.app
                     catch
                     {
                         try { Thread.Sleep(200); } catch { }
+                        // 失败的 writer 可能已被驱逐并释放，重试时取字典中当前的 writer
+                        writer = _writers.GetOrAdd(espId, id => new InternalWriter(id));
                     }
                 }
                 if (!succeeded) throw new Exception($"WriteBatch failed for espId={espId}");
@@ -167,6 +169,7 @@ namespace ObveZa.app
             private SQLiteCommand _cmd;
             private readonly object _lock = new object();
             private bool _initialized;
+            private bool _disposed;
 
             public DateTime LastUsed { get; private set; }
 
@@ -182,6 +185,8 @@ namespace ObveZa.app
                 lock (_lock)
                 {
                     if (_initialized) return;
+                    // 已释放的 writer 不再打开连接，调用方改用字典中的 writer
+                    if (_disposed) throw new ObjectDisposedException(nameof(InternalWriter));
                     string dataFile = $"data/{_espId}.db";
                     string connectionString = $"Data Source={dataFile};Version=3;";
                     _conn = new SQLiteConnection(connectionString);
@@ -231,18 +236,23 @@ namespace ObveZa.app
 
             public void Dispose()
             {
-                try
+                // 与 WriteBatch 使用同一把锁，不在事务进行中关闭连接
+                lock (_lock)
                 {
-                    if (_cmd != null) { _cmd.Dispose(); _cmd = null; }
+                    try
+                    {
+                        if (_cmd != null) { _cmd.Dispose(); _cmd = null; }
+                    }
+                    catch { }
+                    try
+                    {
+                        if (_conn != null) { _conn.Close(); _conn.Dispose(); _conn = null; }
+                    }
+                
+                    catch { }
+                    _initialized = false;
+                    _disposed = true;
                 }
-                catch { }
-                try
-                {
-                    if (_conn != null) { _conn.Close(); _conn.Dispose(); _conn = null; }
-                }
-            
-                catch { }
-                _initialized = false;
             }
         }
         // 保留向后兼容的 DataWriter 类型，内部调用 Cslite.WriteBatch
@@ -515,6 +525,8 @@ namespace ObveZa.app
                         int rowIndex = 0;
                         var sb = new System.Text.StringBuilder(128);
                         int ulen = uname != null ? uname.Length : 0;
+                        // 含逗号、引号或换行的字段按 CSV 规则加引号
+                        Func<string, string> csvField = f => f.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + f.Replace("\"", "\"\"") + "\"" : f;
                         while (dr.Read())
                         {
                             rowIndex++;
@@ -532,9 +544,9 @@ namespace ObveZa.app
                             sb.Clear();
                             sb.Append(rowIndex);
                             sb.Append(',');
-                            sb.Append(unameItem);
+                            sb.Append(csvField(unameItem));
                             sb.Append(',');
-                            sb.Append(val);
+                            sb.Append(csvField(val));
                             sb.Append(',');
                             sb.Append(ltime);
                             writer.WriteLine(sb.ToString());
