@@ -36,7 +36,7 @@ namespace ObveZa
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FBDTable));
-            this.splitContainer1 = new KCsplit.SplitContainerex();
+            this.splitContainer1 = new System.Windows.Forms.SplitContainer();
             this.panel7 = new System.Windows.Forms.Panel();
             this.panel2 = new System.Windows.Forms.Panel();
             this.treeView1 = new CachedTreeView();
@@ -246,7 +246,7 @@ namespace ObveZa
 
         #endregion
 
-        private KCsplit.SplitContainerex splitContainer1;
+        private SplitContainer splitContainer1;
         private Panel panel7;
         private Button button1;
         private Panel panel2;

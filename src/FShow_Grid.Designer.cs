@@ -17,7 +17,7 @@ namespace ObveZa
         {
             System.Windows.Forms.DataGridViewCellStyle dataGridViewCellStyle1 = new System.Windows.Forms.DataGridViewCellStyle();
             System.Windows.Forms.DataGridViewCellStyle dataGridViewCellStyle2 = new System.Windows.Forms.DataGridViewCellStyle();
-            this.splitContainer1 = new KCsplit.SplitContainerex();
+            this.splitContainer1 = new System.Windows.Forms.SplitContainer();
             this.panel2 = new System.Windows.Forms.Panel();
             this.treeView1 = new CachedTreeView();
             this.panel1 = new System.Windows.Forms.Panel();
@@ -142,7 +142,7 @@ namespace ObveZa
             this.ResumeLayout(false);
         }
 
-        private KCsplit.SplitContainerex splitContainer1;
+        private System.Windows.Forms.SplitContainer splitContainer1;
         private System.Windows.Forms.DataGridView dataGridView1;
         private System.Windows.Forms.Panel panel2;
         private System.Windows.Forms.Panel panel1;
