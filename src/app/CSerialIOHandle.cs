@@ -12,7 +12,7 @@ namespace ObveZa.app
     /// This class owns one SerialPort and three background tasks: the poll loop, the online scan
     /// and the log writer. All serial I/O runs under _serialLock.
     /// </summary>
-    public class CSeraiIOHandle : IDisposable
+    public class CSerialIOHandle : IDisposable
     {
         #region fields & properties
         // serial access sync
@@ -34,9 +34,9 @@ namespace ObveZa.app
         private CancellationTokenSource _onlineRefreshToken;
 
         // serial port
-        private SerialPort _seriaPort = null;
+        private SerialPort _serialPort = null;
         private Action<string> PostMessage = s => { };
-        private CancellationToken _koken = CancellationToken.None;
+        private CancellationToken _token = CancellationToken.None;
 
         // dispose state
         private bool disposed = false;
@@ -101,23 +101,23 @@ namespace ObveZa.app
 
         #region constructor & basic methods
         /// <summary>constructor</summary>
-        public CSeraiIOHandle(string portName, int baudRate, double intervalMilliseconds)
+        public CSerialIOHandle(string portName, int baudRate, double intervalMilliseconds)
         {
-            _seriaPort = new SerialPort();
-            _seriaPort.ReadBufferSize = 1024;
-            _seriaPort.WriteBufferSize = 64;
-            _seriaPort.Parity = Parity.None;
-            _seriaPort.DataBits = 8;
-            _seriaPort.Handshake = Handshake.None;
+            _serialPort = new SerialPort();
+            _serialPort.ReadBufferSize = 1024;
+            _serialPort.WriteBufferSize = 64;
+            _serialPort.Parity = Parity.None;
+            _serialPort.DataBits = 8;
+            _serialPort.Handshake = Handshake.None;
 
-            _seriaPort.PortName = portName;
+            _serialPort.PortName = portName;
 
-            _seriaPort.BaudRate = baudRate;
+            _serialPort.BaudRate = baudRate;
             // A stopBits value of 1 selects one stop bit; any other value selects two.
-            _seriaPort.StopBits = Cinf.stopBits == 1 ? StopBits.One : StopBits.Two;
-            _seriaPort.ReadTimeout = Cinf.readTimeOut;
+            _serialPort.StopBits = Cinf.stopBits == 1 ? StopBits.One : StopBits.Two;
+            _serialPort.ReadTimeout = Cinf.readTimeOut;
             // The write timeout reuses the read timeout setting.
-            _seriaPort.WriteTimeout = Cinf.readTimeOut;
+            _serialPort.WriteTimeout = Cinf.readTimeOut;
 
             // initialize service-owned collections
             meterDict = new ConcurrentDictionary<string, Tcp_meter>();
@@ -132,7 +132,7 @@ namespace ObveZa.app
             LoadProfilesFromDb();
 
             Open();
-            this.MeterUpdated += CSeraiIOHandle_OnMeterUpdated;
+            this.MeterUpdated += CSerialIOHandle_OnMeterUpdated;
 
 
             // This is assigned before StartBroadcastWorker, which reads it. Non-positive values
@@ -222,7 +222,7 @@ namespace ObveZa.app
             lock (_broadcastWorkerLock)
             {
                 if (disposed || _isDisposing) return;
-                if (_seriaPort == null) return;
+                if (_serialPort == null) return;
                 if (_broadcastWorker != null && !_broadcastWorker.IsCompleted) return;
                 if (_broadcastToken != null)
                 {
@@ -389,7 +389,7 @@ namespace ObveZa.app
 
                 if (refreshCts.IsCancellationRequested) throw new OperationCanceledException();
 
-                lock (_serialLock) { if (_seriaPort != null) { lastPort = _seriaPort.PortName; lastBaud = _seriaPort.BaudRate; } }
+                lock (_serialLock) { if (_serialPort != null) { lastPort = _serialPort.PortName; lastBaud = _serialPort.BaudRate; } }
                 foundCount = scanPorts(refreshCts.Token, foundAddresses);
 
                 if (refreshCts.IsCancellationRequested) throw new OperationCanceledException();
@@ -469,7 +469,7 @@ namespace ObveZa.app
                 // was cancelled puts back the port and baud it started with before polling restarts.
                 if (!success && lastPort != null)
                 {
-                    try { lock (_serialLock) { if (_seriaPort != null && !_seriaPort.IsOpen) { _seriaPort.PortName = lastPort; _seriaPort.BaudRate = lastBaud; } } } catch { }
+                    try { lock (_serialLock) { if (_serialPort != null && !_serialPort.IsOpen) { _serialPort.PortName = lastPort; _serialPort.BaudRate = lastBaud; } } } catch { }
                 }
 
                 lock (_onlineRefreshLock)
@@ -535,7 +535,7 @@ namespace ObveZa.app
 
         private int scanPorts(CancellationToken token, HashSet<int> foundAddresses)
         {
-            if (disposed || _seriaPort == null)
+            if (disposed || _serialPort == null)
             {
                 SafePost("ERROR:1006-Serial port object unavailable");
                 return 0;
@@ -617,11 +617,11 @@ namespace ObveZa.app
                     {
                         lock (_serialLock)
                         {
-                            if (_seriaPort == null) return ret;
+                            if (_serialPort == null) return ret;
                             // PortName and BaudRate are changed only while the port is closed.
                             // SerialPort rejects a PortName change on an open port.
-                            _seriaPort.PortName = port;
-                            _seriaPort.BaudRate = baud;
+                            _serialPort.PortName = port;
+                            _serialPort.BaudRate = baud;
                         }
 
                         // Open reports its own failures and leaves the port closed. A port that
@@ -632,7 +632,7 @@ namespace ObveZa.app
                         bool openSucceeded;
                         lock (_serialLock)
                         {
-                            openSucceeded = _seriaPort != null && _seriaPort.IsOpen;
+                            openSucceeded = _serialPort != null && _serialPort.IsOpen;
                         }
 
                         if (!openSucceeded) continue;
@@ -728,8 +728,8 @@ namespace ObveZa.app
         {
             lock (_serialLock)
             {
-                if (_seriaPort == null) return;
-                if (_seriaPort.IsOpen) _seriaPort.Close();
+                if (_serialPort == null) return;
+                if (_serialPort.IsOpen) _serialPort.Close();
             }
         }
 
@@ -772,7 +772,7 @@ namespace ObveZa.app
 
                 lock (_serialLock)
                 {
-                    if (_seriaPort == null || !_seriaPort.IsOpen)
+                    if (_serialPort == null || !_serialPort.IsOpen)
                     {
                         SafePost($"Port {port} disconnected. Skipping this port.");
                         break;
@@ -970,7 +970,7 @@ namespace ObveZa.app
                 {
                     var newMeter = new Tcp_meter(address, meterId, ch);
                     newMeter.MetertxKind = metertxKind;
-                    newMeter.client_IP = _seriaPort != null ? _seriaPort.PortName : null;
+                    newMeter.client_IP = _serialPort != null ? _serialPort.PortName : null;
                     // New slots are added without raising MeterUpdated. Only replaced entries, via
                     // UpdateMeterInfo, notify subscribers.
                     meterDict[key] = newMeter;
@@ -1090,7 +1090,7 @@ namespace ObveZa.app
                                             CmdSID = 11,
                                             rxBtyes = paramBytes,
                                             clientID = addr,
-                                            userIP = _seriaPort != null ? _seriaPort.PortName : null
+                                            userIP = _serialPort != null ? _serialPort.PortName : null
                                         });
                                     }
                                     catch { /* ignore subscriber error */ }
@@ -1119,10 +1119,10 @@ namespace ObveZa.app
             {
                 try
                 {
-                    if (_seriaPort == null) return;
+                    if (_serialPort == null) return;
                     // A close before open lets a new PortName or BaudRate take effect.
-                    if (_seriaPort.IsOpen) _seriaPort.Close();
-                    _seriaPort.Open();
+                    if (_serialPort.IsOpen) _serialPort.Close();
+                    _serialPort.Open();
                 }
                 catch (Exception ex)
                 {
@@ -1138,8 +1138,8 @@ namespace ObveZa.app
         {
             lock (_serialLock)
             {
-                if (_seriaPort == null) return false;
-                if (_seriaPort.IsOpen) return true;
+                if (_serialPort == null) return false;
+                if (_serialPort.IsOpen) return true;
             }
 
             // Open takes _serialLock itself. This method reopens at most once per call and returns
@@ -1148,7 +1148,7 @@ namespace ObveZa.app
 
             lock (_serialLock)
             {
-                return _seriaPort != null && _seriaPort.IsOpen;
+                return _serialPort != null && _serialPort.IsOpen;
             }
         }
 
@@ -1294,7 +1294,7 @@ namespace ObveZa.app
                     // The whole request–reply exchange holds _serialLock. The scan and the poll
                     // therefore never interleave frames on the wire.
                     WaitCancelable(Cinf.UITime, "Thread aborted");
-                    _seriaPort.Write(writeBytes, 0, writeBytes.Length);
+                    _serialPort.Write(writeBytes, 0, writeBytes.Length);
                     WaitCancelable(Cinf.UsbTime, "Thread aborted");
                     return synReceiveData(addr, requireProfile);
                 }
@@ -1329,7 +1329,7 @@ namespace ObveZa.app
                 try
                 {
                     WaitCancelable(Cinf.UITime, "Thread aborted");
-                    _seriaPort.Write(writeBytes, 0, writeBytes.Length);
+                    _serialPort.Write(writeBytes, 0, writeBytes.Length);
                     WaitCancelable(Cinf.UsbTime, "Thread aborted");
                     return synReceiveWriteData() == 0;
                 }
@@ -1349,7 +1349,7 @@ namespace ObveZa.app
         {
             int len = 8;
 
-            if (_seriaPort == null) return 1;
+            if (_serialPort == null) return 1;
 
             byte[] data = new byte[len];
             try
@@ -1357,7 +1357,7 @@ namespace ObveZa.app
                 // Each ReadByte is bounded separately by ReadTimeout. The reply must be exactly 8
                 // bytes.
                 for (int i = 0; i < len; i++)
-                    data[i] = (byte)_seriaPort.ReadByte();
+                    data[i] = (byte)_serialPort.ReadByte();
             }
             catch (TimeoutException)
             {
@@ -1382,7 +1382,7 @@ namespace ObveZa.app
 
             // Trailing bytes are discarded after a good reply so they do not prefix the next
             // reply. This is skipped on a CRC failure.
-            try { _seriaPort.ReadExisting(); } catch { }
+            try { _serialPort.ReadExisting(); } catch { }
             return 0;
         }
 
@@ -1394,7 +1394,7 @@ namespace ObveZa.app
         /// <param name="addr">The Modbus slave address being queried.</param>
         private byte[] synReceiveData(int addr, bool requireProfile)
         {
-            if (_seriaPort == null) return null;
+            if (_serialPort == null) return null;
 
             // Resolve meter profile through the address-profile registry
             MeterProfile profile = null;
@@ -1411,9 +1411,9 @@ namespace ObveZa.app
 
             try
             {
-                data[0] = (byte)_seriaPort.ReadByte();
-                data[1] = (byte)_seriaPort.ReadByte();
-                data[2] = (byte)_seriaPort.ReadByte();
+                data[0] = (byte)_serialPort.ReadByte();
+                data[1] = (byte)_serialPort.ReadByte();
+                data[2] = (byte)_serialPort.ReadByte();
                 int byteCount = data[2] & 0xff;
                 len = 3 + byteCount + 2;
                 // byteCount 0 gives len 5 and is rejected. The largest byteCount, 255, gives 3 +
@@ -1421,7 +1421,7 @@ namespace ObveZa.app
                 // bytes in total: 3 header bytes, 6 data bytes and 2 CRC bytes.
                 if (len <= 5 || len > data.Length) return null;
                 for (int i = 3; i < len; i++)
-                    data[i] = (byte)_seriaPort.ReadByte();
+                    data[i] = (byte)_serialPort.ReadByte();
             }
             catch (TimeoutException)
             {
@@ -1461,7 +1461,7 @@ namespace ObveZa.app
                 }
                 // After a CRC failure, any bytes still buffered are discarded so they are not
                 // taken as the start of the next reply.
-                try { _seriaPort.ReadExisting(); } catch { }
+                try { _serialPort.ReadExisting(); } catch { }
                 if (profile != null && profile.ErrorCount > Cinf.errorLimit)
                 {
                     profile.Error = true;
@@ -1505,7 +1505,7 @@ namespace ObveZa.app
                 {
                     existing = new Tcp_meter(address, profile.MeterId, ch);
                     existing.MetertxKind = profile.MetertxKind;
-                    existing.client_IP = _seriaPort != null ? _seriaPort.PortName : null;
+                    existing.client_IP = _serialPort != null ? _serialPort.PortName : null;
                 }
 
                 // An update is raised only when a flag actually changes, so steady communication
@@ -1522,7 +1522,7 @@ namespace ObveZa.app
                         mout = existing.mout,
                         halm = existing.halm,
                         hout = existing.hout,
-                        client_IP = !string.IsNullOrEmpty(existing.client_IP) ? existing.client_IP : (_seriaPort != null ? _seriaPort.PortName : null),
+                        client_IP = !string.IsNullOrEmpty(existing.client_IP) ? existing.client_IP : (_serialPort != null ? _serialPort.PortName : null),
                         _error = profile.Error,
                         _timeout = profile.Timeout
                     };
@@ -1580,7 +1580,7 @@ namespace ObveZa.app
                                           int address, int meterId, int meterTxKind)
         {
             var m = new Tcp_meter(address, meterId, channel);
-            m.client_IP = _seriaPort != null ? _seriaPort.PortName : null;
+            m.client_IP = _serialPort != null ? _serialPort.PortName : null;
             m.MetertxKind = meterTxKind;
 
             byte[] buf;
@@ -1850,7 +1850,7 @@ namespace ObveZa.app
         /// <summary>
         /// MeterUpdated event subscriber for database logging.
         /// </summary>
-        private void CSeraiIOHandle_OnMeterUpdated(object sender, MeterUpdatedEventArgs e)
+        private void CSerialIOHandle_OnMeterUpdated(object sender, MeterUpdatedEventArgs e)
         {
             try
             {
@@ -2098,11 +2098,11 @@ namespace ObveZa.app
             if (ms <= 0) return;
             try
             {
-                if (!_koken.CanBeCanceled)
+                if (!_token.CanBeCanceled)
                 {
                     Thread.Sleep(ms);
                 }
-                else if (_koken.WaitHandle.WaitOne(ms))
+                else if (_token.WaitHandle.WaitOne(ms))
                 {
                     SafePost(cancelText);
                 }
@@ -2171,13 +2171,13 @@ namespace ObveZa.app
                 {
                     lock (_serialLock)
                     {
-                        if (_seriaPort != null)
+                        if (_serialPort != null)
                         {
                             // Monitor is reentrant, so taking _serialLock again inside
                             // SafeCloseSerialPort does not block.
                             SafeCloseSerialPort();
-                            _seriaPort.Dispose();
-                            _seriaPort = null;
+                            _serialPort.Dispose();
+                            _serialPort = null;
                         }
                     }
                 }
@@ -2209,7 +2209,7 @@ namespace ObveZa.app
             disposed = true;
         }
 
-        ~CSeraiIOHandle()
+        ~CSerialIOHandle()
         {
             // The finalizer path touches no managed objects. It only marks the instance disposed.
             Dispose(false);
