@@ -112,10 +112,10 @@ namespace ObveZa
 
                 // A short or null frame gives zero for the missing bytes instead of throwing, so
                 // every parameter still gets a value.
-                if (e.rxBtyes != null && e.rxBtyes.Length > highIndex) hb[0] = e.rxBtyes[highIndex];
+                if (e.rxBytes != null && e.rxBytes.Length > highIndex) hb[0] = e.rxBytes[highIndex];
                 else hb[0] = 0x00;
 
-                if (e.rxBtyes != null && e.rxBtyes.Length > lowIndex) hb[1] = e.rxBtyes[lowIndex];
+                if (e.rxBytes != null && e.rxBytes.Length > lowIndex) hb[1] = e.rxBytes[lowIndex];
                 else hb[1] = 0x00;
 
                 // The result is signed, so 0xFFFF becomes -1.
@@ -287,8 +287,8 @@ namespace ObveZa
             long raw = (long)Math.Round(val * mul);
 
             // clamp to limits
-            long lower = p.Param_LowerLimt;
-            long upper = p.Param_UpperLimt;
+            long lower = p.Param_LowerLimit;
+            long upper = p.Param_UpperLimit;
             // The limits are in raw scaled units, so with param_Dot 1 an upper limit of 500 caps
             // entry at "50.0".
             if (raw < lower) raw = lower;

@@ -16,7 +16,7 @@ namespace ObveZa
         /// </summary>
         public int _dot { get; set; }
         public string _uName { get; set; }
-        LightweightProgress mertout;
+        LightweightProgress meterOut;
         private IContainer components;
         private Panel panel1;
         private Label alm2;
@@ -36,8 +36,8 @@ namespace ObveZa
             this.UpdateStyles();
             InitializeComponent();
             // Added after InitializeComponent, because panel1 must already exist.
-            this.mertout = new LightweightProgress();
-            this.panel1.Controls.Add(this.mertout);
+            this.meterOut = new LightweightProgress();
+            this.panel1.Controls.Add(this.meterOut);
             this.EspId = espid;
             this.Channel = chid;
             this.MeterID = meterID;
@@ -96,7 +96,7 @@ namespace ObveZa
             alm2.Image = a2 ? this._almOnImage : this._almOffImage;
             alm3.Image = a3 ? this._almOnImage : this._almOffImage;
             alm4.Image = a4 ? this._almOnImage : this._almOffImage;
-            mertout.Value = meter.mout;
+            meterOut.Value = meter.mout;
 
 
         }

@@ -21,11 +21,11 @@ namespace ObveZa
         /// <summary>
         /// 预警报警值上限
         /// </summary>
-        public int Param_UpperLimt { get; set; }
+        public int Param_UpperLimit { get; set; }
         /// <summary>
         /// 预警报警值下限
         /// </summary>
-        public int Param_LowerLimt { get; set; }
+        public int Param_LowerLimit { get; set; }
         /// <summary>
         /// 仪表协议解析时候取值
         /// </summary>

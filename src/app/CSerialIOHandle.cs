@@ -1088,7 +1088,7 @@ namespace ObveZa.app
                                         handler(this, new MessageEventArgs
                                         {
                                             CmdSID = 11,
-                                            rxBtyes = paramBytes,
+                                            rxBytes = paramBytes,
                                             clientID = addr,
                                             userIP = _serialPort != null ? _serialPort.PortName : null
                                         });

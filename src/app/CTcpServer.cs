@@ -58,7 +58,7 @@ namespace ObveZa.app
         private Task m_Task;
         private CancellationTokenSource _logToken;
         private Task _logWorker;
-        private volatile int _Edit_es8266ID = -1; // 使用 volatile 确保跨线程可见性
+        private volatile int _Edit_esp8266ID = -1; // 使用 volatile 确保跨线程可见性
         
         // 通信变量
         private int tcpID;
@@ -131,7 +131,7 @@ namespace ObveZa.app
             // or pairs it with another call's id.
             lock (_bufferLock)
             {
-                _Edit_es8266ID = esp8266ID;
+                _Edit_esp8266ID = esp8266ID;
                 if (param == -1)
                 {
                     rwparambuffer[0] = 0x01;
@@ -169,13 +169,13 @@ namespace ObveZa.app
             // uses. A command's id and bytes therefore always come from one bufferHolder call.
             lock (_bufferLock)
             {
-                targetEspId = _Edit_es8266ID;
+                targetEspId = _Edit_esp8266ID;
                 // An id of 0 takes the plain query path: Broadcast(null, 0) sends getpvbuffer to
                 // every client.
                 if (targetEspId != 0)
                 {
                     sendBuf = (byte[])rwparambuffer.Clone();
-                    _Edit_es8266ID = -1;
+                    _Edit_esp8266ID = -1;
                 }
             }
             if (sendBuf != null)

@@ -105,7 +105,7 @@ namespace ObveZa.app
 
             if (lastReadRegister == 0xFD)
             {
-                SendMessage?.Invoke(this, new MessageEventArgs { CmdSID = 11, clientID = ID_Esp8266, rxBtyes = frame, userIP = clientIP });
+                SendMessage?.Invoke(this, new MessageEventArgs { CmdSID = 11, clientID = ID_Esp8266, rxBytes = frame, userIP = clientIP });
                 return;
             }
 

@@ -774,8 +774,8 @@ namespace ObveZa.app
 
                         param_ID = Convert.ToInt32(dr["ParaMenu_Cmd16H"]),
 
-                        Param_LowerLimt = Convert.ToInt32(dr["ParaMenu_Min"]),
-                        Param_UpperLimt = Convert.ToInt32(dr["ParaMenu_Max"]),
+                        Param_LowerLimit = Convert.ToInt32(dr["ParaMenu_Min"]),
+                        Param_UpperLimit = Convert.ToInt32(dr["ParaMenu_Max"]),
                         param_Value = 0,                   
                     });
                 }

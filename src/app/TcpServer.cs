@@ -41,7 +41,7 @@ namespace ObveZa.app
         /// <summary>
         /// 接收到的数据
         /// </summary>
-        public byte[] rxBtyes;
+        public byte[] rxBytes;
         /// <summary>
         /// 服务器ClientList中的索引值（说明是哪个客户端发来的数据）
         /// </summary>

@@ -60,7 +60,7 @@ namespace ObveZa.Tests
             tile.UpdateData(new Tcp_meter(1, 3, 0) { Pv = -20, meterPD = 1, alm = 0x15, mout = 42 });
             Assert.Equal("-2.0", TestUtil.Text(tile, "tx_pv"));
             Assert.Equal(new[] { On, Off, On, Off }, Lamps(tile, 4));
-            var bar = TestUtil.Field<LightweightProgress>(tile, "mertout");
+            var bar = TestUtil.Field<LightweightProgress>(tile, "meterOut");
             Assert.Equal(42, bar.Value);
             Assert.Same(TestUtil.Field<Panel>(tile, "panel1"), bar.Parent);
             Assert.Equal(DockStyle.Fill, bar.Dock);

@@ -81,7 +81,7 @@ namespace ObveZa.Tests
             var msg = messages.First(m => m.CmdSID == 11);
             Assert.Equal(Id, msg.clientID);
             Assert.Equal("127.0.0.1", msg.userIP);
-            Assert.Equal(new byte[] { 0x01, 0x2C, 0xFF, 0xFF }, msg.rxBtyes.Skip(5).Take(4).ToArray());
+            Assert.Equal(new byte[] { 0x01, 0x2C, 0xFF, 0xFF }, msg.rxBytes.Skip(5).Take(4).ToArray());
         }
 
         [Fact]
