@@ -670,9 +670,9 @@ namespace ObveZa
             selectedKey = e.Node.Tag.ToString();
 
             // The branch below runs for nodes without children, whose Tag is a snapshot key.
-            bool isRoot = e.Node.Nodes == null || e.Node.Nodes.Count == 0;
+            bool isLeaf = e.Node.Nodes == null || e.Node.Nodes.Count == 0;
 
-            if (isRoot)
+            if (isLeaf)
             {
                 var snap = _server.GetAllMetersSnapshot();
                 Tcp_meter m = null;

@@ -543,7 +543,7 @@ namespace ObveZa
                 // This repeats the offline check after drawing, so gateways absent from this batch
                 // can still time out while data keeps arriving for others.
                 var now = DateTime.Now;
-                var candidateSet2 = new HashSet<int>(espLastSeen.Keys);
+                var candidateSet = new HashSet<int>(espLastSeen.Keys);
                 if (server != null)
                 {
                     try
@@ -551,13 +551,13 @@ namespace ObveZa
                         var snapshotAll = server.GetAllMetersSnapshot();
                         foreach (var kv in snapshotAll)
                         {
-                            try { candidateSet2.Add(kv.Value.ID_Esp8266); } catch { }
+                            try { candidateSet.Add(kv.Value.ID_Esp8266); } catch { }
                         }
                     }
                     catch { }
                 }
 
-                foreach (var espId in candidateSet2)
+                foreach (var espId in candidateSet)
                 {
                     bool offline = false;
                     DateTime last;
@@ -659,10 +659,10 @@ namespace ObveZa
 
             // 构建根节点和子节点文本，和 RefreshTreeView 中的格式一致
             var espKey = meter.ID_Esp8266.ToString();
-            var ip2 = string.IsNullOrEmpty(meter.client_IP) ? string.Empty : $" ({meter.client_IP})";
+            var ipInfo = string.IsNullOrEmpty(meter.client_IP) ? string.Empty : $" ({meter.client_IP})";
             // The gateway id is shown as eight hex digits, so 255 appears as "M000000FF". The IP
             // is added only when known.
-            var espText = $"M{meter.ID_Esp8266:X8}{ip2}";
+            var espText = $"M{meter.ID_Esp8266:X8}{ipInfo}";
             var text = $"{Cinf.FormatUname(meter.ID_Esp8266, meter.Channel, false)} PV:{Cinf.FormatDisplayValue(meter.Pv, meter.meterPD)} ";
             var cached = tree as CachedTreeView;
             if (cached != null)
