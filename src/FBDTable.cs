@@ -359,7 +359,7 @@ namespace ObveZa
 
         private void UiTimer_Tick(object sender, EventArgs e)
         {
-            if (_awaitingFirstMessage && (DateTime.Now - _awaitingSince).TotalMilliseconds > app.Cinf.readTimeOut)
+            if (_awaitingFirstMessage && (DateTime.Now - _awaitingSince).TotalMilliseconds > Cinf.readTimeOut)
             {
                 _awaitingFirstMessage = false;
                 _suspendAfterSelect = false;
@@ -392,7 +392,7 @@ namespace ObveZa
                         bool has = espLastSeen.TryGetValue(id, out var seen);
                         // An ESP that is in the snapshot but was never seen counts as offline.
                         // readTimeOut is compared in milliseconds.
-                        bool offline = !has || (now - seen).TotalMilliseconds > app.Cinf.readTimeOut;
+                        bool offline = !has || (now - seen).TotalMilliseconds > Cinf.readTimeOut;
                         try { UpdateRootOfflineStatus(id, offline); } catch { }
                     }
 
@@ -452,7 +452,7 @@ namespace ObveZa
                     foreach (var id in checkedIds)
                     {
                         bool has = espLastSeen.TryGetValue(id, out var seen);
-                        bool offline = !has || (now - seen).TotalMilliseconds > app.Cinf.readTimeOut;
+                        bool offline = !has || (now - seen).TotalMilliseconds > Cinf.readTimeOut;
                         try { UpdateRootOfflineStatus(id, offline); } catch { }
                     }
                 }

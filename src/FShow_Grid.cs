@@ -58,11 +58,10 @@ namespace ObveZa
             dataGridView1.RowHeadersVisible = false;
             // AlternatingRowsDefaultCellStyle applies to odd rows, which are the value rows, so
             // only readings get the large bold font.
-            dataGridView1.AlternatingRowsDefaultCellStyle.Font = new Font("微软雅黑", (float)Cinf.Font_Size, FontStyle.Bold);
+            dataGridView1.AlternatingRowsDefaultCellStyle.Font = new Font("微软雅黑", Cinf.Font_Size, FontStyle.Bold);
             // 确保 DataGridView 没有被设置为 DataSource，改为虚拟模式
             try { dataGridView1.DataSource = null; } catch { }
             dataGridView1.AllowUserToAddRows = false;
-            dataGridView1.RowHeadersVisible = false;
 
             // 启用 VirtualMode，采用 CellValueNeeded + gridValues 数组渲染
             dataGridView1.VirtualMode = true;

@@ -6,7 +6,7 @@ using ObveZa.app;
 
 namespace ObveZa
 {
-    public partial class MeterControl2 : app.MeterControl, IAlarmLabelConsumer
+    public partial class MeterControl2 : MeterControl, IAlarmLabelConsumer
     {
         public int _dot { get; set; }
         public string _uName { get; set; }

@@ -182,7 +182,7 @@ namespace ObveZa
             EspId = espid;
             Channel = chid;
             MeterID = meterID;
-            var Muname = app.Cinf.Lmeteruname.FirstOrDefault(r => r.Chid == chid && r.Espid == espid);
+            var Muname = Cinf.Lmeteruname.FirstOrDefault(r => r.Chid == chid && r.Espid == espid);
             _uName = Muname != null ? Muname.Uname : string.Format("{0:X8}_{1}", espid, chid + 1);
             text_meterName.BackColor = _nameNormalBack;
             text_meterName.Text = _uName;
@@ -209,14 +209,14 @@ namespace ObveZa
 
             _dot = meter.meterPD;
 
-            var pvDisplay = app.Cinf.FormatDisplayValue(meter.Pv, meter.meterPD);
+            var pvDisplay = Cinf.FormatDisplayValue(meter.Pv, meter.meterPD);
             if (tx_pv.Text != pvDisplay)
             {
                 tx_pv.Text = pvDisplay;
             }
 
             // The set value is formatted with the same decimal places as the reading.
-            var svDisplay = app.Cinf.FormatDisplayValue(meter.sv, meter.meterPD);
+            var svDisplay = Cinf.FormatDisplayValue(meter.sv, meter.meterPD);
             if (tx_sv.Text != svDisplay)
             {
                 tx_sv.Text = svDisplay;
@@ -234,7 +234,7 @@ namespace ObveZa
                 return;
             if (_uName != text_meterName.Text.Trim())
             {
-                app.Cslite.EditMeterName(EspId, Channel, text_meterName.Text.Trim());
+                Cslite.EditMeterName(EspId, Channel, text_meterName.Text.Trim());
                 _uName = text_meterName.Text.Trim();
                 // Only one entry is kept per device and channel, so an existing one is updated in
                 // place.

@@ -232,7 +232,7 @@ namespace ObveZa
             EspId = espid;
             Channel = chid;
             this.MeterID = meterID;
-            var Muname = app.Cinf.Lmeteruname.FirstOrDefault(r => r.Chid == chid && r.Espid == espid);
+            var Muname = Cinf.Lmeteruname.FirstOrDefault(r => r.Chid == chid && r.Espid == espid);
             _uName = Muname != null ? Muname.Uname : string.Format("{0:X8}_{1}", espid, chid + 1);
             text_meterName.Text = _uName;
             text_meterName.BackColor = _nameNormalBack;
@@ -261,7 +261,7 @@ namespace ObveZa
                 _dot = meter.meterPD;
             }
 
-            var pvDisplay = app.Cinf.FormatDisplayValue(meter.Pv, meter.meterPD);
+            var pvDisplay = Cinf.FormatDisplayValue(meter.Pv, meter.meterPD);
             // Assigning only on change avoids a repaint when the reading is unchanged.
             if (tx_pv.Text != pvDisplay)
             {
@@ -269,12 +269,10 @@ namespace ObveZa
             }
 
             // Bit n of alm drives the ALM(n+1) state. For example, alm = 2 lights only ALM2.
-            var alm1 = (meter.alm & (1 << 0)) == 1 << 0;
-            var alm2 = (meter.alm & (1 << 1)) == 1 << 1;
             h_alm = meter.halm;
 
-            this.alm1.Image = alm1 ? _almOnImage : _almOffImage;
-            this.alm2.Image = alm2 ? _almOnImage : _almOffImage;
+            this.alm1.Image = (meter.alm & (1 << 0)) != 0 ? _almOnImage : _almOffImage;
+            this.alm2.Image = (meter.alm & (1 << 1)) != 0 ? _almOnImage : _almOffImage;
             this.alm3.Image = (meter.alm & (1 << 2)) != 0 ? _almOnImage : _almOffImage;
             this.alm4.Image = (meter.alm & (1 << 3)) != 0 ? _almOnImage : _almOffImage;
             this.alm5.Image = (meter.alm & (1 << 4)) != 0 ? _almOnImage : _almOffImage;
@@ -294,7 +292,7 @@ namespace ObveZa
                 return;
             if (_uName != text_meterName.Text.Trim())
             {
-                app.Cslite.EditMeterName(EspId, Channel, text_meterName.Text.Trim());
+                Cslite.EditMeterName(EspId, Channel, text_meterName.Text.Trim());
                 _uName = text_meterName.Text.Trim();
                 // The list holds at most one entry per device and channel, so an existing entry is
                 // updated instead of a second one added.

@@ -7,9 +7,8 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Timers; // 新增：用于 DLL 内部计时
+using System.Timers; // 用于 DLL 内部计时
 using System.Windows.Forms;
-using ObveZa.app;
 
 namespace ObveZa.app
 {
@@ -44,7 +43,7 @@ namespace ObveZa.app
         private CancellationTokenSource tokenSource;
         private TcpListener tcpListener;
         public ConcurrentDictionary<int, CTcpServerClient> clientDict;
-        // 改为强类型: key -> Tcp_meter
+        // key -> Tcp_meter
         public ConcurrentDictionary<string, Tcp_meter> meterDict;
 
         // 最大允许的并发客户端连接数（用于防止连接风暴）
@@ -291,7 +290,7 @@ namespace ObveZa.app
         public List<Tcp_meter> GetMetersForEsp(int espId)
         {
             if (meterDict == null) return new List<Tcp_meter>();
-            return meterDict.Values.Where(m => m != null && m.ID_Esp8266 == espId).Select(m => m).ToList();
+            return meterDict.Values.Where(m => m != null && m.ID_Esp8266 == espId).ToList();
         }
         /// <summary>
         /// 尝试移除指定 key 的 Meter 对象。
@@ -399,7 +398,7 @@ namespace ObveZa.app
 
                             try
                             {
-                                var batch = g.ToList().Select(x => new Cslite.BatchItem { Channel = x.Channel, Value = Cinf.FormatDisplayValue(x.Pv, x.P_dot), Time = x.Timestamp }).ToList();
+                                var batch = g.Select(x => new Cslite.BatchItem { Channel = x.Channel, Value = Cinf.FormatDisplayValue(x.Pv, x.P_dot), Time = x.Timestamp }).ToList();
                                 try { Cslite.WriteBatch(espId, batch); } catch { }
                             }
                             catch { }
@@ -450,7 +449,7 @@ namespace ObveZa.app
                         try
                         {
                             // 构造批量数据
-                            var batch = g.ToList().Select(x => new Cslite.BatchItem { Channel = x.Channel, Value = Cinf.FormatDisplayValue(x.Pv, x.P_dot), Time = x.Timestamp }).ToList();
+                            var batch = g.Select(x => new Cslite.BatchItem { Channel = x.Channel, Value = Cinf.FormatDisplayValue(x.Pv, x.P_dot), Time = x.Timestamp }).ToList();
 
                             try { Cslite.WriteBatch(espId, batch); } catch { }
                         }
