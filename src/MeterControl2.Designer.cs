@@ -93,7 +93,7 @@ namespace ObveZa
             this.button3.TabIndex = 16;
             this.button3.Text = "设定参数";
             this.button3.UseVisualStyleBackColor = false;
-            this.button3.Click += new System.EventHandler(this.metroButton1_Click);
+            this.button3.Click += new System.EventHandler(this.button3_Click);
             // 
             // Label_mtype
             // 

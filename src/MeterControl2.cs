@@ -95,7 +95,7 @@ namespace ObveZa
             this.text_meterName.BackColor = this._nameFocusBack;
         }
 
-        private void metroButton1_Click(object sender, EventArgs e)
+        private void button3_Click(object sender, EventArgs e)
         {
             // _dot is the last received decimal count, 0 before any update.
             this.OnSelected(this.EspId, this.Channel,this.MeterID, this._dot, 0);

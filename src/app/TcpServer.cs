@@ -1,7 +1,4 @@
 using System;
-using System.Data.OleDb;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace ObveZa.app
 {
